@@ -1,0 +1,83 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Linq;
+using EasyImages;
+using Xunit;
+
+namespace EasyImages.Tests
+{
+    public class ImageManipulatorTests
+    {
+        static Bitmap Draw(int width, int height, Func<int, int, Color> color)
+        {
+            Bitmap bmp = new Bitmap(width, height);
+            for (int y = 0; y < height; y++)
+                for (int x = 0; x < width; x++)
+                    bmp.SetPixel(x, y, color(x, y));
+            return bmp;
+        }
+
+        static Color Grey(int v) => Color.FromArgb(v, v, v);
+
+        static (int R, int G, int B) Rgb(Bitmap bmp, int x, int y)
+        {
+            Color c = bmp.GetPixel(x, y);
+            return (c.R, c.G, c.B);
+        }
+
+        [Fact]
+        public void PngBytesDecodeToTheSamePixels()
+        {
+            Bitmap bmp = Draw(7, 5, (x, y) => Color.FromArgb(x * 30, y * 50, 200 - x * y));
+            byte[] bytes = ImageManipulator.ImageToFormattedByteArray(ImageFormat.Png, bmp);
+            Bitmap back = (Bitmap)ImageManipulator.FormattedByteArrayToImage(bytes);
+            Assert.Equal(ImageFormat.Png, back.RawFormat);
+            for (int y = 0; y < 5; y++)
+                for (int x = 0; x < 7; x++)
+                    Assert.Equal(Rgb(bmp, x, y), Rgb(back, x, y));
+        }
+
+        [Fact]
+        public void SubtractGivesTheDifferenceOfEachChannel()
+        {
+            Bitmap photo1 = Draw(5, 4, (x, y) => Color.FromArgb(200, 100, 50));
+            ImageManipulator.Operation(OperationType.Subtract, ref photo1, Draw(5, 4, (x, y) => Color.FromArgb(50, 150, 50)));
+            Assert.Equal((150, 50, 0), Rgb(photo1, 4, 3));
+        }
+
+        [Fact]
+        public void AlphaBlendWeighsPhoto1ByTheAmount()
+        {
+            Bitmap photo1 = Draw(5, 4, (x, y) => Grey(200));
+            ImageManipulator.AlphaBlend(ref photo1, Draw(5, 4, (x, y) => Grey(100)), 0.25f);
+            Assert.Equal((125, 125, 125), Rgb(photo1, 4, 3));
+
+            Bitmap before = photo1;
+            ImageManipulator.AlphaBlend(ref photo1, Draw(6, 4, (x, y) => Grey(0)), 0.5f);
+            Assert.Same(before, photo1);
+            Assert.Equal((125, 125, 125), Rgb(photo1, 0, 0));
+        }
+
+        [Fact]
+        public void BinarySubtractMarksWhereThePicturesDiffer()
+        {
+            Bitmap photo1 = Draw(10, 6, (x, y) => Grey(100));
+            Bitmap photo2 = Draw(10, 6, (x, y) => Grey(x < 5 ? 100 : 160));
+            Bitmap mask = ImageManipulator.BinarySubtract(photo1, photo2, 30, Color.White, Color.Black);
+            for (int x = 0; x < 10; x++)
+                Assert.Equal(x < 5 ? (0, 0, 0) : (255, 255, 255), Rgb(mask, x, 3));
+
+            Assert.Null(ImageManipulator.BinarySubtract(photo1, Draw(10, 7, (x, y) => Grey(0)), 30, Color.White, Color.Black));
+        }
+
+        [Fact]
+        public void ResizeDrawsAtTheNewSize()
+        {
+            Bitmap bmp = Draw(10, 10, (x, y) => Color.Red);
+            ImageManipulator.Resize(20, 6, ref bmp);
+            Assert.Equal(new Size(20, 6), bmp.Size);
+            Assert.Equal((255, 0, 0), Rgb(bmp, 10, 3));
+        }
+    }
+}
