@@ -85,9 +85,6 @@ namespace EasyImages
             if (dx <= 1 || dy <= 1)
                 return;
 
-            // Alocate memory for the horizontal pass
-            int[] ColTotals = new int[bmp.Width * 3 * bmp.Height];
-
             // Half the averaging amount, since the average
             //is actually based on a square, not oblong (if not, we'll get cut off)
             int ds = dx / 2 + 1;
@@ -96,6 +93,9 @@ namespace EasyImages
             BitmapData bmdm = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height),
                                             ImageLockMode.ReadWrite,
                                             PixelFormat.Format24bppRgb);
+
+            // Alocate memory for the horizontal pass
+            int[] ColTotals = new int[bmdm.Stride * bmdm.Height];
 
             // outb is set again for every output pixel in the vertical pass, so the value assigned
             // here is never the one that is written through.
@@ -110,13 +110,13 @@ namespace EasyImages
                 // than Width*3 because of padding.
                 int rowwidth = i3 * bmdm.Stride;
                 // Row start (after scan0 because we're accessing bytes)
-                byte* T = (byte*)(rowwidth + bmdm.Scan0.ToInt32());
+                byte* T = (byte*)(rowwidth + bmdm.Scan0.ToInt64());
 
                 // Frontload the pixels
                 for (int j3 = ds + 1; j3 >= 0; j3--)
                 {
                     // Current pixel in the row
-                    T = (byte*)(rowwidth + j3 * 3 + bmdm.Scan0.ToInt32());
+                    T = (byte*)(rowwidth + j3 * 3 + bmdm.Scan0.ToInt64());
                     // Byte order in a Format24bppRgb buffer is blue, green, red. PixelTotals
                     // therefore holds the sums in B, G, R order.
                     PixelTotals[0] += *T;
@@ -131,7 +131,7 @@ namespace EasyImages
                 for (int j3 = ds - 1; j3 > 0; j3--)
                 {
                     // Current pixel in the row
-                    T = (byte*)(rowwidth + j3 * 3 + bmdm.Scan0.ToInt32());
+                    T = (byte*)(rowwidth + j3 * 3 + bmdm.Scan0.ToInt64());
                     PixelTotals[0] += *T;
                     T++;
                     PixelTotals[1] += *T;
@@ -157,7 +157,7 @@ namespace EasyImages
                         ct = bmdm.Width * 2 - 1 - ct;
 
                     //last pixel
-                    T = (byte*)(cs * 3 + rowwidth + bmdm.Scan0.ToInt32());
+                    T = (byte*)(cs * 3 + rowwidth + bmdm.Scan0.ToInt64());
 
                     PixelTotals[0] -= *T;
                     T++;
@@ -165,7 +165,7 @@ namespace EasyImages
                     T++;
                     PixelTotals[2] -= *T;
 
-                    T = (byte*)(ct * 3 + rowwidth + bmdm.Scan0.ToInt32());
+                    T = (byte*)(ct * 3 + rowwidth + bmdm.Scan0.ToInt64());
 
                     PixelTotals[0] += *T;
                     T++;

@@ -79,5 +79,20 @@ namespace EasyImages.Tests
             Assert.Equal(new Size(20, 6), bmp.Size);
             Assert.Equal((255, 0, 0), Rgb(bmp, 10, 3));
         }
+
+        [Fact]
+        public void BlurEvensOutACheckerboardOfOddWidth()
+        {
+            Func<int, int, Color> checker = (x, y) => Grey((x + y) % 2 == 0 ? 0 : 255);
+            Bitmap light = Draw(101, 37, checker);
+            ImageManipulator.Distort(DistortionStyle.Blur1, light);
+            Assert.Equal((255, 255, 255), Rgb(light, 50, 17));
+
+            Bitmap strong = Draw(101, 37, checker);
+            ImageManipulator.Distort(DistortionStyle.Blur6, strong);
+            for (int y = 10; y < 27; y++)
+                for (int x = 20; x < 80; x++)
+                    Assert.InRange(Rgb(strong, x, y).R, 117, 138);
+        }
     }
 }
