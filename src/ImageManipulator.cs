@@ -1275,7 +1275,7 @@ namespace EasyImages
             // The outer border of one pixel is never written and keeps its original values. This
             // is because the window's top-left corner only runs over Width-2 by Height-2
             // positions.
-            int nOffset = stride - b.Width * 3;
+            int nOffset = stride + 6 - b.Width * 3;
             int nWidth = b.Width - 2;
             int nHeight = b.Height - 2;
 

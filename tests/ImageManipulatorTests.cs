@@ -94,5 +94,19 @@ namespace EasyImages.Tests
                 for (int x = 20; x < 80; x++)
                     Assert.InRange(Rgb(strong, x, y).R, 117, 138);
         }
+
+        [Fact]
+        public void FiltersReachEveryInnerRow()
+        {
+            Bitmap bmp = Draw(40, 40, (x, y) => Grey(x == 30 ? 255 : 0));
+            ImageManipulator.Distort(DistortionStyle.EmbossHorizontal, bmp);
+            for (int y = 1; y < 39; y++)
+            {
+                for (int x = 1; x < 39; x++)
+                    if (x < 29 || x > 31)
+                        Assert.Equal((127, 127, 127), Rgb(bmp, x, y));
+                Assert.Equal((255, 255, 255), Rgb(bmp, 30, y));
+            }
+        }
     }
 }
