@@ -675,7 +675,7 @@ namespace EasyImages
 
                             if (col > 0)
                             {
-                                wptr = (byte*)(((ptr + (bmd.Stride - (bmd.Width * 3)))) + (-3));
+                                wptr = ptr + bmd.Stride - 3;
 
                                 blue = *wptr;
 
@@ -694,7 +694,7 @@ namespace EasyImages
 
                             // Pixel 3
 
-                            wptr = (ptr + (bmd.Stride - (bmd.Width * 3)));
+                            wptr = ptr + bmd.Stride;
 
                             blue = *wptr;
 
@@ -712,7 +712,7 @@ namespace EasyImages
 
                             if (col < bmd.Width - 1)
                             {
-                                wptr = (byte*)((ptr + (bmd.Stride - (bmd.Width * 3))) + 3);
+                                wptr = ptr + bmd.Stride + 3;
 
                                 blue = (byte)*wptr;
 

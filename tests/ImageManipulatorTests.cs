@@ -39,6 +39,27 @@ namespace EasyImages.Tests
         }
 
         [Fact]
+        public void GreyDitheringGivesOnlyItsLevelsAndKeepsTheMean()
+        {
+            Bitmap bmp = Draw(20, 20, (x, y) => Grey(100));
+            ImageManipulator.Dither(DitherStyle.BlackAndWhite, bmp);
+            double sum = 0;
+            for (int y = 0; y < 19; y++)
+                for (int x = 0; x < 20; x++)
+                {
+                    var (r, g, b) = Rgb(bmp, x, y);
+                    Assert.True(r == 0 || r == 255, $"({x},{y}) is {r}");
+                    Assert.Equal((r, r), (g, b));
+                    sum += r;
+                }
+            Assert.InRange(sum / (19 * 20), 90, 110);
+
+            Bitmap gray256 = Draw(3, 2, (x, y) => Color.FromArgb(90, 60, 30));
+            ImageManipulator.Dither(DitherStyle.Gray256, gray256);
+            Assert.Equal((60, 60, 60), Rgb(gray256, 2, 1));
+        }
+
+        [Fact]
         public void SubtractGivesTheDifferenceOfEachChannel()
         {
             Bitmap photo1 = Draw(5, 4, (x, y) => Color.FromArgb(200, 100, 50));
