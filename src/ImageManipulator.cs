@@ -765,14 +765,28 @@ namespace EasyImages
                         int greenError = green - colors_return[1];
                         int blueError = blue - colors_return[2];
 
-                        // The weight 7 on the pixel itself, together with 3 and 1 on neighbours,
-                        // follows the same out-of-16 scheme as the grey path. See DitherSetColor
-                        // for how the error is applied.
-                        int[] return_color = DitherSetColor(red, green, blue, 7, redError, greenError, blueError);
                         // Modify the Error + Pixel Ratio
 
                         wptr = ptr;
+                        *wptr = (byte)colors_return[2];
+                        wptr++;
+                        *wptr = (byte)colors_return[1];
+                        wptr++;
+                        *wptr = (byte)colors_return[0];
+
+                        // 7/16 of the error goes to the next pixel, as in the grey path, and 3/16
+                        // and 1/16 to the row below. See DitherSetColor for how it is applied.
+                        wptr = ptr + 3;
+
+                        blue = *wptr;
+                        wptr++;
+                        green = *wptr;
+                        wptr++;
+                        red = *wptr;
+
+                        int[] return_color = DitherSetColor(red, green, blue, 7, redError, greenError, blueError);
                         //Old Pixel
+                        wptr = ptr + 3;
                         *wptr = (byte)return_color[2];
                         wptr++;
                         *wptr = (byte)return_color[1];
@@ -782,7 +796,7 @@ namespace EasyImages
 
                         if (col > 0)
                         {
-                            wptr = (byte*)(((ptr + (bmd.Stride - (bmd.Width * 3)))) + (-3));
+                            wptr = ptr + bmd.Stride - 3;
 
                             blue = *wptr;
                             wptr++;
@@ -792,7 +806,7 @@ namespace EasyImages
 
                             return_color = DitherSetColor(red, green, blue, 3, redError, greenError, blueError);
                             //Pixel 2
-                            wptr = (byte*)(((ptr + (bmd.Stride - (bmd.Width * 3)))) + (-3));
+                            wptr = ptr + bmd.Stride - 3;
                             *wptr = (byte)return_color[2];
                             wptr++;
                             *wptr = (byte)return_color[1];
@@ -802,7 +816,7 @@ namespace EasyImages
 
                         if (col < bmd.Width - 1)
                         {
-                            wptr = (byte*)((ptr + (bmd.Stride - (bmd.Width * 3))) + 3);
+                            wptr = ptr + bmd.Stride + 3;
 
                             blue = (byte)*wptr;
                             wptr++;
@@ -812,7 +826,7 @@ namespace EasyImages
 
                             //Pixel 3
                             return_color = DitherSetColor(red, green, blue, 1, redError, greenError, blueError);
-                            wptr = (byte*)((ptr + (bmd.Stride - (bmd.Width * 3))) + 3);
+                            wptr = ptr + bmd.Stride + 3;
 
                             *wptr = (byte)return_color[2];
                             wptr++;
@@ -834,9 +848,9 @@ namespace EasyImages
         }
 
         /// <summary>
-        /// Adds Ratio/16 of each channel's error magnitude to that channel and clamps it to 0..255.
-        /// Math.Abs means the shift is never negative. For r = 100, an error of -40 and Ratio 7,
-        /// (1600+280)/16 = 117. The result is in {r, g, b} order.
+        /// Adds Ratio/16 of each channel's signed error to that channel and clamps it to 0..255.
+        /// For r = 100, an error of -40 and Ratio 7, (1600-280)/16 = 82. The result is in {r, g, b}
+        /// order.
         /// </summary>
         private static int[] DitherSetColor(int r, int g, int b, int Ratio, int redError, int greenError, int blueError)
         {
@@ -844,9 +858,9 @@ namespace EasyImages
 
             int Value = 0, Value2 = 0, Value3 = 0;
 
-            Value = Math.Abs(redError);
-            Value2 = Math.Abs(blueError);
-            Value3 = Math.Abs(greenError);
+            Value = redError;
+            Value2 = blueError;
+            Value3 = greenError;
 
             Value = (16 * r + Ratio * Value) / 16;
             Value3 = (16 * g + Ratio * Value3) / 16;

@@ -59,6 +59,25 @@ namespace EasyImages.Tests
             Assert.Equal((60, 60, 60), Rgb(gray256, 2, 1));
         }
 
+        static readonly (int, int, int)[] VGA16 = {
+            (0, 0, 0), (0, 0, 128), (0, 0, 255), (0, 128, 0), (0, 128, 128), (0, 255, 0), (0, 255, 255), (128, 0, 0),
+            (128, 0, 128), (128, 128, 0), (128, 128, 128), (192, 192, 192), (255, 0, 0), (255, 0, 255), (255, 255, 0), (255, 255, 255) };
+
+        [Fact]
+        public void ColourDitheringUsesThePaletteAndKeepsTheMean()
+        {
+            Bitmap bmp = Draw(33, 24, (x, y) => Color.FromArgb(x * 7, y * 10, 255 - x * 7));
+            ImageManipulator.Dither(DitherStyle.Color16, bmp);
+            for (int y = 0; y < 23; y++)
+                for (int x = 0; x < 33; x++)
+                    Assert.Contains(Rgb(bmp, x, y), VGA16);
+
+            Bitmap grey = Draw(20, 20, (x, y) => Grey(64));
+            ImageManipulator.Dither(DitherStyle.Color16, grey);
+            double mean = Enumerable.Range(0, 19 * 20).Average(i => Rgb(grey, i % 20, i / 20).R);
+            Assert.InRange(mean, 56, 72);
+        }
+
         [Fact]
         public void SubtractGivesTheDifferenceOfEachChannel()
         {
