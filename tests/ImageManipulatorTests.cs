@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Linq;
-using EasyImages;
 using Xunit;
 
 namespace EasyImages.Tests
