@@ -628,9 +628,9 @@ namespace EasyImages
                     // Do the dithering
                     ptr = (byte*)bmd.Scan0;
 
-                    // The loop stops one row before the end so that the error always has a row
-                    // below to go into.
-                    for (row = 0; row < bmd.Height - 1; row++)
+                    // The last row has no row below, so its pixels pass on only the share to
+                    // their right.
+                    for (row = 0; row < bmd.Height; row++)
                     {
                         for (col = 0; col < bmd.Width; col++)
                         {
@@ -656,24 +656,28 @@ namespace EasyImages
 
                             // Old Pixel
 
-                            wptr = (ptr + 3);
+                            // The last pixel of the picture has nothing after it.
+                            if (row < bmd.Height - 1 || col < bmd.Width - 1)
+                            {
+                                wptr = (ptr + 3);
 
-                            blue = *wptr;
+                                blue = *wptr;
 
-                            // 7/16 of the error goes to the next pixel. For a neighbour of 100 and
-                            // an error of 32, (1600+224)/16 = 114.
-                            Value = (16 * blue + 7 * blueError) / 16;
-                            Value = SAT(Value, 0, 255);
+                                // 7/16 of the error goes to the next pixel. For a neighbour of 100
+                                // and an error of 32, (1600+224)/16 = 114.
+                                Value = (16 * blue + 7 * blueError) / 16;
+                                Value = SAT(Value, 0, 255);
 
-                            *wptr = (byte)Value;
-                            wptr++;
-                            *wptr = (byte)Value;
-                            wptr++;
-                            *wptr = (byte)Value;
+                                *wptr = (byte)Value;
+                                wptr++;
+                                *wptr = (byte)Value;
+                                wptr++;
+                                *wptr = (byte)Value;
+                            }
 
                             // Pixel 2
 
-                            if (col > 0)
+                            if (col > 0 && row < bmd.Height - 1)
                             {
                                 wptr = ptr + bmd.Stride - 3;
 
@@ -694,23 +698,26 @@ namespace EasyImages
 
                             // Pixel 3
 
-                            wptr = ptr + bmd.Stride;
+                            if (row < bmd.Height - 1)
+                            {
+                                wptr = ptr + bmd.Stride;
 
-                            blue = *wptr;
+                                blue = *wptr;
 
-                            // 5/16 of the error.
-                            Value = (16 * blue + 5 * blueError) / 16;
-                            Value = SAT(Value, 0, 255);
+                                // 5/16 of the error.
+                                Value = (16 * blue + 5 * blueError) / 16;
+                                Value = SAT(Value, 0, 255);
 
-                            *wptr = (byte)Value;
-                            wptr++;
-                            *wptr = (byte)Value;
-                            wptr++;
-                            *wptr = (byte)Value;
+                                *wptr = (byte)Value;
+                                wptr++;
+                                *wptr = (byte)Value;
+                                wptr++;
+                                *wptr = (byte)Value;
+                            }
 
                             // Pixel 4
 
-                            if (col < bmd.Width - 1)
+                            if (col < bmd.Width - 1 && row < bmd.Height - 1)
                             {
                                 wptr = ptr + bmd.Stride + 3;
 
@@ -740,11 +747,11 @@ namespace EasyImages
             else
             {
                 // Colour path. Each pixel is replaced by its nearest palette colour, and
-                // neighbours take weighted shares of the error. The last row is not processed, for
-                // the same reason as in the grey path.
+                // neighbours take weighted shares of the error. As in the grey path, the last row
+                // passes on only the share to the right.
                 ptr = (byte*)bmd.Scan0;
 
-                for (row = 0; row < bmd.Height - 1; row++)
+                for (row = 0; row < bmd.Height; row++)
                 {
                     for (col = 0; col < bmd.Width; col++)
                     {
@@ -774,27 +781,32 @@ namespace EasyImages
                         wptr++;
                         *wptr = (byte)colors_return[0];
 
-                        // 7/16 of the error goes to the next pixel, as in the grey path, and 3/16
-                        // and 1/16 to the row below. See DitherSetColor for how it is applied.
-                        wptr = ptr + 3;
+                        // 7/16 of the error goes to the next pixel, where there is one, as in the
+                        // grey path, and 3/16 and 1/16 to the row below. See DitherSetColor for
+                        // how it is applied.
+                        int[] return_color;
+                        if (row < bmd.Height - 1 || col < bmd.Width - 1)
+                        {
+                            wptr = ptr + 3;
 
-                        blue = *wptr;
-                        wptr++;
-                        green = *wptr;
-                        wptr++;
-                        red = *wptr;
+                            blue = *wptr;
+                            wptr++;
+                            green = *wptr;
+                            wptr++;
+                            red = *wptr;
 
-                        int[] return_color = DitherSetColor(red, green, blue, 7, redError, greenError, blueError);
-                        //Old Pixel
-                        wptr = ptr + 3;
-                        *wptr = (byte)return_color[2];
-                        wptr++;
-                        *wptr = (byte)return_color[1];
-                        wptr++;
-                        *wptr = (byte)return_color[0];
+                            return_color = DitherSetColor(red, green, blue, 7, redError, greenError, blueError);
+                            //Old Pixel
+                            wptr = ptr + 3;
+                            *wptr = (byte)return_color[2];
+                            wptr++;
+                            *wptr = (byte)return_color[1];
+                            wptr++;
+                            *wptr = (byte)return_color[0];
+                        }
 
 
-                        if (col > 0)
+                        if (col > 0 && row < bmd.Height - 1)
                         {
                             wptr = ptr + bmd.Stride - 3;
 
@@ -814,7 +826,7 @@ namespace EasyImages
                             *wptr = (byte)return_color[0];
                         }
 
-                        if (col < bmd.Width - 1)
+                        if (col < bmd.Width - 1 && row < bmd.Height - 1)
                         {
                             wptr = ptr + bmd.Stride + 3;
 
