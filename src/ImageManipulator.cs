@@ -888,7 +888,8 @@ namespace EasyImages
         /// <summary>
         /// Only Subtract is handled, and any other value leaves photo1 untouched. On Subtract,
         /// photo1 is replaced by a copy of the difference image and the old bitmap is disposed, so
-        /// the caller must not keep or use the earlier reference.
+        /// the caller must not keep or use the earlier reference. With a null input or different
+        /// sizes photo1 is unchanged.
         /// </summary>
         public static void Operation(OperationType o, ref Bitmap photo1, Bitmap photo2)
         {
@@ -896,7 +897,11 @@ namespace EasyImages
             {
                 case OperationType.Subtract:
                     Bitmap tmp = photo1;
-                    photo1 = new Bitmap(Subtract(photo1, photo2));
+                    Bitmap difference = Subtract(photo1, photo2);
+                    if (difference == null)
+                        break;
+                    photo1 = new Bitmap(difference);
+                    difference.Dispose();
                     tmp.Dispose();
                     break;
                 default:

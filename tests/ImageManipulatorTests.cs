@@ -83,6 +83,11 @@ namespace EasyImages.Tests
             Bitmap photo1 = Draw(5, 4, (x, y) => Color.FromArgb(200, 100, 50));
             ImageManipulator.Operation(OperationType.Subtract, ref photo1, Draw(5, 4, (x, y) => Color.FromArgb(50, 150, 50)));
             Assert.Equal((150, 50, 0), Rgb(photo1, 4, 3));
+
+            Bitmap before = photo1;
+            ImageManipulator.Operation(OperationType.Subtract, ref photo1, Draw(6, 4, (x, y) => Color.Black));
+            Assert.Same(before, photo1);
+            Assert.Equal((150, 50, 0), Rgb(photo1, 0, 0));
         }
 
         [Fact]
