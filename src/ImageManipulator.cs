@@ -1373,10 +1373,9 @@ namespace EasyImages
                 pSrc += nOffset;
             }
 
-            // bSrc is unlocked but not disposed. It holds a full copy of the picture until the
-            // garbage collector finalises it.
             b.UnlockBits(bmData);
             bSrc.UnlockBits(bmSrc);
+            bSrc.Dispose();
 
             return true;
         }
