@@ -108,15 +108,15 @@ namespace EasyImages
 
                 // Byte offset of the row. Rows are Stride bytes apart, and Stride can be larger
                 // than Width*3 because of padding.
-                int rowwidth = i3 * bmdm.Stride;
+                int rowoffset = i3 * bmdm.Stride;
                 // Row start (after scan0 because we're accessing bytes)
-                byte* T = (byte*)(rowwidth + bmdm.Scan0.ToInt64());
+                byte* T = (byte*)(rowoffset + bmdm.Scan0.ToInt64());
 
                 // Frontload the pixels
                 for (int j3 = ds + 1; j3 >= 0; j3--)
                 {
                     // Current pixel in the row
-                    T = (byte*)(rowwidth + j3 * 3 + bmdm.Scan0.ToInt64());
+                    T = (byte*)(rowoffset + j3 * 3 + bmdm.Scan0.ToInt64());
                     // Byte order in a Format24bppRgb buffer is blue, green, red. PixelTotals
                     // therefore holds the sums in B, G, R order.
                     PixelTotals[0] += *T;
@@ -131,7 +131,7 @@ namespace EasyImages
                 for (int j3 = ds - 1; j3 > 0; j3--)
                 {
                     // Current pixel in the row
-                    T = (byte*)(rowwidth + j3 * 3 + bmdm.Scan0.ToInt64());
+                    T = (byte*)(rowoffset + j3 * 3 + bmdm.Scan0.ToInt64());
                     PixelTotals[0] += *T;
                     T++;
                     PixelTotals[1] += *T;
@@ -157,7 +157,7 @@ namespace EasyImages
                         ct = bmdm.Width * 2 - 1 - ct;
 
                     //last pixel
-                    T = (byte*)(cs * 3 + rowwidth + bmdm.Scan0.ToInt64());
+                    T = (byte*)(cs * 3 + rowoffset + bmdm.Scan0.ToInt64());
 
                     PixelTotals[0] -= *T;
                     T++;
@@ -165,7 +165,7 @@ namespace EasyImages
                     T++;
                     PixelTotals[2] -= *T;
 
-                    T = (byte*)(ct * 3 + rowwidth + bmdm.Scan0.ToInt64());
+                    T = (byte*)(ct * 3 + rowoffset + bmdm.Scan0.ToInt64());
 
                     PixelTotals[0] += *T;
                     T++;
@@ -194,12 +194,12 @@ namespace EasyImages
                 int[] PixelTotals = new int[3];
                 // Each vertical pass walks down one column. Its offset is the column index times 3
                 // bytes.
-                int coltotalrow = i3 * 3;
+                int coloffset = i3 * 3;
 
                 // Frontload the pixels
                 for (int j3 = ds + 1; j3 >= 0; j3--)
                 {
-                    int PixelMapLine = coltotalrow + j3 * bmdm.Stride;
+                    int PixelMapLine = coloffset + j3 * bmdm.Stride;
                     PixelTotals[0] += ColTotals[PixelMapLine];
                     PixelTotals[1] += ColTotals[PixelMapLine + 1];
                     PixelTotals[2] += ColTotals[PixelMapLine + 2];
@@ -207,7 +207,7 @@ namespace EasyImages
 
                 for (int j3 = ds - 1; j3 > 0; j3--)
                 {
-                    int PixelMapLine = coltotalrow + j3 * bmdm.Stride;
+                    int PixelMapLine = coloffset + j3 * bmdm.Stride;
                     PixelTotals[0] += ColTotals[PixelMapLine];
                     PixelTotals[1] += ColTotals[PixelMapLine + 1];
                     PixelTotals[2] += ColTotals[PixelMapLine + 2];
@@ -221,11 +221,11 @@ namespace EasyImages
                     if (cs < 0)
                         cs *= -1;
 
-                    int PixelMapHeadLine = coltotalrow + cs * bmdm.Stride;
+                    int PixelMapHeadLine = coloffset + cs * bmdm.Stride;
                     int ct = j3 + ds;
                     if (ct >= bmdm.Height)
                         ct = bmdm.Height * 2 - 1 - ct;
-                    int PixelMapCurrentLine = coltotalrow + ct * bmdm.Stride;
+                    int PixelMapCurrentLine = coloffset + ct * bmdm.Stride;
 
                     //last pixel (done on the first strike, origionally it was done first))
                     PixelTotals[0] -= ColTotals[PixelMapHeadLine];
@@ -447,21 +447,21 @@ namespace EasyImages
         /// Quantises a grey level to the given number of levels. Each case has its own code so it
         /// can use a fixed table instead of a search.
         /// </summary>
-        private static int DitherColor(int Color, int Yvalue)
+        private static int DitherColor(int colors, int Yvalue)
         {
             int i;
-            int redvalue = 0;
+            int grayvalue = 0;
 
             int currentdv;
 
 
             // Individual addressing on each of these colours (faster)
-            switch (Color)
+            switch (colors)
             {
                 case 2:
 
                     // Take our current intensity, dither it, assign it
-                    redvalue = Yvalue < 128 ? 0 : 255;
+                    grayvalue = Yvalue < 128 ? 0 : 255;
                     break;
 
                 case 4:
@@ -498,12 +498,12 @@ namespace EasyImages
                     break;
                 case 3:
                 default:
-                    redvalue = 0;
+                    grayvalue = 0;
                     break;
 
             }
 
-            return redvalue;
+            return grayvalue;
 
         }
 
@@ -1312,9 +1312,9 @@ namespace EasyImages
 
             int nPixel;
 
-            for (int x = 0; x < nHeight; ++x)
+            for (int y = 0; y < nHeight; ++y)
             {
-                for (int y = 0; y < nWidth; ++y)
+                for (int x = 0; x < nWidth; ++x)
                 {
                     // Byte offset 2 is red in the BGR layout. The sum is written to the centre of
                     // the window, one row down and one pixel across (p + 5 + stride).
