@@ -325,14 +325,14 @@ namespace EasyImages
                 {
                     // Example: red 200, green 100, blue 50 gives cmax 200 and diff 150, so hue =
                     // 42*50/150 = 14.
-                    hue = (int)(42 * (green - blue) / diff);
+                    hue = 42 * (green - blue) / diff;
                 } else
                     if (green == cmax)
                     {
-                        hue = (int)(85 + 42 * (blue - red) / diff);
+                        hue = 85 + 42 * (blue - red) / diff;
                     } else
                     {
-                        hue = (int)(170 + 42 * (red - green) / diff);
+                        hue = 170 + 42 * (red - green) / diff;
                     }
                 if (hue < 0)
                 {
@@ -721,7 +721,7 @@ namespace EasyImages
                             {
                                 wptr = ptr + bmd.Stride + 3;
 
-                                blue = (byte)*wptr;
+                                blue = *wptr;
 
                                 // 1/16 of the error, added only when col < Width-1. Together
                                 // 7+3+5+1 = 16, so where all four targets are used the whole error
@@ -830,11 +830,11 @@ namespace EasyImages
                         {
                             wptr = ptr + bmd.Stride + 3;
 
-                            blue = (byte)*wptr;
+                            blue = *wptr;
                             wptr++;
-                            green = (byte)*wptr;
+                            green = *wptr;
                             wptr++;
-                            red = (byte)*wptr;
+                            red = *wptr;
 
                             //Pixel 3
                             return_color = DitherSetColor(red, green, blue, 1, redError, greenError, blueError);
@@ -957,20 +957,17 @@ namespace EasyImages
                 {
                     for (int j = 0; j < bmPageData.Width; j++)
                     {
-                        *wptr = (byte)(((float)(*ptr)) * blendAmount +
-                                            ((float)(*ptr2)) * (1.0f - blendAmount));
+                        *wptr = (byte)(*ptr * blendAmount + *ptr2 * (1.0f - blendAmount));
                         ptr++;
                         ptr2++;
                         wptr++;
 
-                        *wptr = (byte)(((float)(*ptr)) * blendAmount +
-                                            ((float)(*ptr2)) * (1.0f - blendAmount));
+                        *wptr = (byte)(*ptr * blendAmount + *ptr2 * (1.0f - blendAmount));
                         ptr++;
                         ptr2++;
                         wptr++;
 
-                        *wptr = (byte)(((float)(*ptr)) * blendAmount +
-                                        ((float)(*ptr2)) * (1.0f - blendAmount));
+                        *wptr = (byte)(*ptr * blendAmount + *ptr2 * (1.0f - blendAmount));
                         ptr++;
                         ptr2++;
                         wptr++;
@@ -1300,8 +1297,8 @@ namespace EasyImages
             System.IntPtr Scan0 = bmData.Scan0;
             System.IntPtr SrcScan0 = bmSrc.Scan0;
 
-            byte* p = (byte*)(void*)Scan0;
-            byte* pSrc = (byte*)(void*)SrcScan0;
+            byte* p = (byte*)Scan0;
+            byte* pSrc = (byte*)SrcScan0;
 
             // The outer border of one pixel is never written and keeps its original values. This
             // is because the window's top-left corner only runs over Width-2 by Height-2
@@ -1393,7 +1390,7 @@ namespace EasyImages
                                             PixelFormat.Format24bppRgb);
 
 
-            byte* ptr = (byte*)(void*)bmData.Scan0;
+            byte* ptr = (byte*)bmData.Scan0;
 
             for (int y = 0; y < bmData.Height; ++y)
             {
