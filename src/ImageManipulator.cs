@@ -97,10 +97,6 @@ namespace EasyImages
             // Alocate memory for the horizontal pass
             int[] ColTotals = new int[bmdm.Stride * bmdm.Height];
 
-            // outb is set again for every output pixel in the vertical pass, so the value assigned
-            // here is never the one that is written through.
-            byte* outb = (byte*)bmdm.Scan0;
-
             for (int i3 = 0; i3 < bmdm.Height; i3++)
             {
                 // Pixel Totals for the averaging
@@ -238,12 +234,10 @@ namespace EasyImages
                     PixelTotals[2] += ColTotals[PixelMapCurrentLine + 2];
 
                     // Calculate what color this pixel is, then apply it
-                    outb = (byte*)bmdm.Scan0;
                     // Address of pixel (i3, j3) in the locked buffer. The three averaged sums are
                     // written back as blue, green, red.
-                    outb = outb + j3 * bmdm.Stride + i3 * 3;
+                    byte* outb = (byte*)bmdm.Scan0 + j3 * bmdm.Stride + i3 * 3;
 
-                    *outb = (byte)0;
                     *outb = (byte)(PixelTotals[0] / PixelsAveraged);
                     outb++;
                     *outb = (byte)(PixelTotals[1] / PixelsAveraged);
@@ -514,8 +508,6 @@ namespace EasyImages
         /// </summary>
         unsafe public static void Dither(DitherStyle ds, Bitmap im)
         {
-            Bitmap b = im;
-
             int colors = 0;
             bool grayscale = false;
 
@@ -549,7 +541,7 @@ namespace EasyImages
                     break;
             }
 
-            BitmapData bmd = b.LockBits(new Rectangle(0, 0, b.Width, b.Height), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
+            BitmapData bmd = im.LockBits(new Rectangle(0, 0, im.Width, im.Height), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
             byte* ptr;
 
             int row, col, blue, red, green;
@@ -593,7 +585,7 @@ namespace EasyImages
                         ptr += bmd.Stride - bmd.Width * 3;
                     }
 
-                    b.UnlockBits(bmd);
+                    im.UnlockBits(bmd);
                 }
                 else
                 {
@@ -741,7 +733,7 @@ namespace EasyImages
 
                         ptr += (bmd.Stride - (bmd.Width * 3));
                     }
-                    b.UnlockBits(bmd);
+                    im.UnlockBits(bmd);
                 }
             }
             else
@@ -854,7 +846,7 @@ namespace EasyImages
 
                     ptr += (bmd.Stride - (bmd.Width * 3));
                 }
-                b.UnlockBits(bmd);
+                im.UnlockBits(bmd);
 
             }
         }
@@ -868,19 +860,9 @@ namespace EasyImages
         {
             int[] value = new int[3];
 
-            int Value = 0, Value2 = 0, Value3 = 0;
-
-            Value = redError;
-            Value2 = blueError;
-            Value3 = greenError;
-
-            Value = (16 * r + Ratio * Value) / 16;
-            Value3 = (16 * g + Ratio * Value3) / 16;
-            Value2 = (16 * b + Ratio * Value2) / 16;
-
-            value[0] = SAT(Value, 0, 255);
-            value[1] = SAT(Value3, 0, 255);
-            value[2] = SAT(Value2, 0, 255);
+            value[0] = SAT((16 * r + Ratio * redError) / 16, 0, 255);
+            value[1] = SAT((16 * g + Ratio * greenError) / 16, 0, 255);
+            value[2] = SAT((16 * b + Ratio * blueError) / 16, 0, 255);
 
             return value;
         }
@@ -1294,11 +1276,9 @@ namespace EasyImages
                                                     PixelFormat.Format24bppRgb);
             int stride = bmData.Stride;
             int stride2 = stride * 2;
-            System.IntPtr Scan0 = bmData.Scan0;
-            System.IntPtr SrcScan0 = bmSrc.Scan0;
 
-            byte* p = (byte*)Scan0;
-            byte* pSrc = (byte*)SrcScan0;
+            byte* p = (byte*)bmData.Scan0;
+            byte* pSrc = (byte*)bmSrc.Scan0;
 
             // The outer border of one pixel is never written and keeps its original values. This
             // is because the window's top-left corner only runs over Width-2 by Height-2
