@@ -1246,7 +1246,7 @@ namespace EasyImages
             }
 
             // distortion_method stays null for styles that have no 3x3 kernel.
-            if (!(null == distortion_method))
+            if (distortion_method != null)
             {
                 Conv3x3(im, distortion_method);
             }
